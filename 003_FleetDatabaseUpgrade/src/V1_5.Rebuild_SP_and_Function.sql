@@ -1,0 +1,1 @@
+-- Placeholder: V1_5 procedure and function rebuild script; the release's own SQL is not part of these sources.

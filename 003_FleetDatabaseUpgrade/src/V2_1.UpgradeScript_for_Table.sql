@@ -1,0 +1,1 @@
+-- Placeholder: V2_1 table upgrade script; the release's own SQL is not part of these sources.

@@ -1,0 +1,1 @@
+-- Placeholder: V3_5 table upgrade script; the release's own SQL is not part of these sources.

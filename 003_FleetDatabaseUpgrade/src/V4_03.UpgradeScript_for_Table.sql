@@ -1,0 +1,1 @@
+-- Placeholder: V4_03 table upgrade script; the release's own SQL is not part of these sources.

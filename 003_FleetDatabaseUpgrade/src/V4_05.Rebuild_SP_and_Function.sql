@@ -1,0 +1,1 @@
+-- Placeholder: V4_05 procedure and function rebuild script; the release's own SQL is not part of these sources.
