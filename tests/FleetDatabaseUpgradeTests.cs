@@ -24,14 +24,16 @@ namespace BackEnd.Tests
             Assert.Equal("4.06,", server.Row("select BuildVersion, DateOfLastVersionCheck from Version"));
         }
 
-        [Fact]
-        public void UnknownStoredVersionRunsNoTableStepAndStampsTheTarget()
+        [Theory]
+        [InlineData("9.9", new string[0])]
+        [InlineData("4.06", new[] { "4.06" })]
+        public void StoredVersionUnknownOrAtTheTargetRunsAtMostTheTargetStepAndStampsIt(string stored, string[] steps)
         {
-            server.Row("update Version set BuildVersion=@BuildVersion", new SqlParameter("@BuildVersion", "9.9"));
+            server.Row("update Version set BuildVersion=@BuildVersion", new SqlParameter("@BuildVersion", stored));
 
             string log = server.RunUpgrade();
 
-            Assert.Empty(TableSteps(log));
+            Assert.Equal(steps, TableSteps(log));
             Assert.Contains("Entire upgrade completed!", log);
             Assert.Equal("4.06", server.Row("select BuildVersion from Version"));
         }
