@@ -66,9 +66,14 @@ namespace SqlServer
                 {
                     new Connection(client.GetStream()).Run();
                 }
-                catch (Exception ex) when (ex is EndOfStreamException || ex is IOException)
+                catch (IOException)
                 {
                     // The client went away.
+                }
+                catch (Exception ex)
+                {
+                    // What the stand-in can't read ends this connection, not the server.
+                    Console.Error.WriteLine(ex);
                 }
             }
         }
