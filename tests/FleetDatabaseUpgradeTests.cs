@@ -1,4 +1,5 @@
 using System.Data.SqlClient;
+using FleetDatabaseUpgrade;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -48,6 +49,14 @@ namespace BackEnd.Tests
             Assert.Equal("5,0,1,0,1,1,0", server.Row(battery, new SqlParameter("@kitn", "PMNN4409R")));
             Assert.Equal("0,0,0,0,0,0,0", server.Row(battery, new SqlParameter("@kitn", "PMNN4409X")));
             Assert.Equal("0,0,0,0,0,0,0", server.Row(battery, new SqlParameter("@kitn", "NNTN7777A")));
+        }
+
+        [Fact]
+        public void ScriptSplitsAtGoLinesWithLfEndingsTrailingSpacesOrAtTheEnd()
+        {
+            DBLayer.RunScript("update dbo.version set BuildVersion='4.0'\nGO \nupdate dbo.version set BuildVersion='4.01'\nGO");
+
+            Assert.Equal("4.01", server.Row("select BuildVersion from Version"));
         }
 
         public void Dispose()

@@ -37,6 +37,8 @@ namespace DatabaseGuiTool
                 SqlCommand myCommand = myConnection.CreateCommand();
                 myCommand.CommandText = SQLStr;
                 myCommand.CommandType = CommandType.Text;
+                // No time limit: a large backup runs past the default 30 seconds.
+                myCommand.CommandTimeout = 0;
                 try
                 {
                     myCommand.ExecuteNonQuery();

@@ -72,6 +72,8 @@ SET ONLINE";
                         (myDirectory.Parent.FullName + @"\Data\FleetManagement.ldf").Replace("'", "''"));
 
                         SqlCommand myCommand = new SqlCommand(SQLStr, myConnection);
+                        // No time limit: a large restore runs past the default 30 seconds.
+                        myCommand.CommandTimeout = 0;
                         myCommand.ExecuteNonQuery();
                     }
                     catch (Exception ex2)

@@ -243,7 +243,7 @@ namespace DatabaseGuiTool
                     MicrosoftKey = Software.OpenSubKey("Wow6432Node").OpenSubKey("Microsoft");
                 }
                 Microsoft.Win32.RegistryKey SqlServer = MicrosoftKey.OpenSubKey("Microsoft SQL Server");
-                string[] InstalledInstances = (string[])SqlServer.GetValue("InstalledInstances");
+                string[] InstalledInstances = (string[])SqlServer?.GetValue("InstalledInstances");
                 
                 // With no list under the first view, the plain Microsoft key is tried instead.
                 if (InstalledInstances != null)
@@ -257,10 +257,10 @@ namespace DatabaseGuiTool
                                 // An instance whose Setup key or SQLPath is missing is skipped and
                                 // not listed, keeping the combo box and InitialDic in step.
                                 Microsoft.Win32.RegistryKey InstancesNameSetup = SqlServer.OpenSubKey(InstancesName).OpenSubKey("Setup");
-                                sqlComboBox.Items.Add(InstancesName);
-                                // A repeated instance name makes Add throw, so the name stays in
-                                // the combo box but keeps its first path.
+                                // A repeated instance name makes Add throw, so the name is listed
+                                // once and keeps its first path.
                                 InitialDic.Add(InstancesName, InstancesNameSetup.GetValue("SQLPath").ToString() + @"\" + "Backup");
+                                sqlComboBox.Items.Add(InstancesName);
                             }
                             catch
                             {
@@ -283,8 +283,8 @@ namespace DatabaseGuiTool
                                 try
                                 {
                                     Microsoft.Win32.RegistryKey InstancesNameSetup = SqlServer1.OpenSubKey(InstancesName).OpenSubKey("Setup");
-                                    sqlComboBox.Items.Add(InstancesName);
                                     InitialDic.Add(InstancesName, InstancesNameSetup.GetValue("SQLPath").ToString() + @"\" + "Backup");
+                                    sqlComboBox.Items.Add(InstancesName);
                                 }
                                 catch
                                 {

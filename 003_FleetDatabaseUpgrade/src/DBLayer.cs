@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Data.SqlClient;
 using System.Data;
+using System.Text.RegularExpressions;
 
 
 namespace FleetDatabaseUpgrade
@@ -80,10 +81,9 @@ namespace FleetDatabaseUpgrade
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
                 conn.Open();
-                // Batches split only on a GO line with CRLF on both sides; a GO with LF endings,
-                // trailing spaces or at the very end of the file stays in the batch text and
-                // reaches the server.
-                string[] scripts = script.Split(new string[] { "\r\nGO\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                // Batches split on every GO line, with CRLF or LF endings, trailing spaces or at
+                // the very end of the file.
+                string[] scripts = Regex.Split(script, @"^GO[ \t]*\r?$", RegexOptions.Multiline).Where(s => s.Trim().Length > 0).ToArray();
                 foreach(string cmdText in scripts){
                      Console.WriteLine("executing command = {0}", cmdText );
                     // The 600-second timeout covers long table rebuilds; the default 30 seconds
