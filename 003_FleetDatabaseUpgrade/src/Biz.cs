@@ -13,7 +13,7 @@ namespace FleetDatabaseUpgrade
  
             // Must be a key registered in LoadAllScripts, or the target index becomes -1 and the
             // overlay path indexes scripts[-1].
-            return "4.06";
+            return Version.V406;
         }
 
         public static string GetDBVersion()
@@ -40,76 +40,76 @@ namespace FleetDatabaseUpgrade
             List<Script> lstScripts = new List<Script>();
   
                 //upgrade script
-                lstScripts.Add(new Script(null, "V1_1.Rebuild_SP_and_Function.sql", "1.1"));
+                lstScripts.Add(new Script(null, "V1_1.Rebuild_SP_and_Function.sql", Version.V11));
                 // Hashtable.Add throws on a repeated key, so calling this method twice in one
                 // process fails.
-                Version.VersionTree.Add("1.1", 0);
+                Version.VersionTree.Add(Version.V11, 0);
 
-                lstScripts.Add(new Script("V1_2.UpgradeScript_for_Table.sql", "V1_2.Rebuild_SP_and_Function.sql", "1.2"));
-                Version.VersionTree.Add("1.2", 1);
+                lstScripts.Add(new Script("V1_2.UpgradeScript_for_Table.sql", "V1_2.Rebuild_SP_and_Function.sql", Version.V12));
+                Version.VersionTree.Add(Version.V12, 1);
 
-                lstScripts.Add(new Script(null, "V1_3.Rebuild_SP_and_Function.sql", "1.3"));
-                Version.VersionTree.Add("1.3", 2);
+                lstScripts.Add(new Script(null, "V1_3.Rebuild_SP_and_Function.sql", Version.V13));
+                Version.VersionTree.Add(Version.V13, 2);
 
-                lstScripts.Add(new Script(null, "V1_4.Rebuild_SP_and_Function.sql", "1.4"));
-                Version.VersionTree.Add("1.4", 3);
+                lstScripts.Add(new Script(null, "V1_4.Rebuild_SP_and_Function.sql", Version.V14));
+                Version.VersionTree.Add(Version.V14, 3);
 
-                lstScripts.Add(new Script(null, "V1_5.Rebuild_SP_and_Function.sql", "1.5"));
-                Version.VersionTree.Add("1.5", 4);
+                lstScripts.Add(new Script(null, "V1_5.Rebuild_SP_and_Function.sql", Version.V15));
+                Version.VersionTree.Add(Version.V15, 4);
 
-                lstScripts.Add(new Script("V2_0.UpgradeScript_for_Table.sql", "V2_0.Rebuild_SP_and_Function.sql", "2.0"));
-                Version.VersionTree.Add("2.0", 5);
+                lstScripts.Add(new Script("V2_0.UpgradeScript_for_Table.sql", "V2_0.Rebuild_SP_and_Function.sql", Version.V20));
+                Version.VersionTree.Add(Version.V20, 5);
 
-                lstScripts.Add(new Script("V2_1.UpgradeScript_for_Table.sql", "V2_1.Rebuild_SP_and_Function.sql", "2.1"));
-                Version.VersionTree.Add("2.1", 6);
+                lstScripts.Add(new Script("V2_1.UpgradeScript_for_Table.sql", "V2_1.Rebuild_SP_and_Function.sql", Version.V21));
+                Version.VersionTree.Add(Version.V21, 6);
 
-                lstScripts.Add(new Script("V3_0.UpgradeScript_for_Table.sql", "V3_0.Rebuild_SP_and_Function.sql", "3.0"));
-                Version.VersionTree.Add("3.0", 7);
+                lstScripts.Add(new Script("V3_0.UpgradeScript_for_Table.sql", "V3_0.Rebuild_SP_and_Function.sql", Version.V30));
+                Version.VersionTree.Add(Version.V30, 7);
 
-                lstScripts.Add(new Script(null, "V3_1.Rebuild_SP_and_Function.sql", "3.1"));
-                Version.VersionTree.Add("3.1", 8);
+                lstScripts.Add(new Script(null, "V3_1.Rebuild_SP_and_Function.sql", Version.V31));
+                Version.VersionTree.Add(Version.V31, 8);
 
-                lstScripts.Add(new Script(null, "V3_2.Rebuild_SP_and_Function.sql", "3.2"));
-                Version.VersionTree.Add("3.2", 9);
+                lstScripts.Add(new Script(null, "V3_2.Rebuild_SP_and_Function.sql", Version.V32));
+                Version.VersionTree.Add(Version.V32, 9);
 
-                lstScripts.Add(new Script(null, "V3_3.Rebuild_SP_and_Function.sql", "3.3"));
-                Version.VersionTree.Add("3.3", 10);
+                lstScripts.Add(new Script(null, "V3_3.Rebuild_SP_and_Function.sql", Version.V33));
+                Version.VersionTree.Add(Version.V33, 10);
 
                 // A step with no files only stamps its version.
-                lstScripts.Add(new Script(null, null, "3.4"));
-                Version.VersionTree.Add("3.4", 11);
+                lstScripts.Add(new Script(null, null, Version.V34));
+                Version.VersionTree.Add(Version.V34, 11);
 
-                lstScripts.Add(new Script(null, "V3_4.Rebuild_SP_and_Function.sql", "3.4.1"));
-                Version.VersionTree.Add("3.4.1", 12);
+                lstScripts.Add(new Script(null, "V3_4.Rebuild_SP_and_Function.sql", Version.V341));
+                Version.VersionTree.Add(Version.V341, 12);
 
-                lstScripts.Add(new Script("V3_5.UpgradeScript_for_Table.sql", "V3_5.Rebuild_SP_and_Function.sql", "3.5"));
-                Version.VersionTree.Add("3.5", 13);
+                lstScripts.Add(new Script("V3_5.UpgradeScript_for_Table.sql", "V3_5.Rebuild_SP_and_Function.sql", Version.V35));
+                Version.VersionTree.Add(Version.V35, 13);
 
-                lstScripts.Add(new Script(null, null, "3.5.1"));
-                Version.VersionTree.Add("3.5.1", 14);
+                lstScripts.Add(new Script(null, null, Version.V351));
+                Version.VersionTree.Add(Version.V351, 14);
 
-                lstScripts.Add(new Script(null, "V4_0.Rebuild_SP_and_Function.sql", "4.0"));
-                Version.VersionTree.Add("4.0", 15);
+                lstScripts.Add(new Script(null, "V4_0.Rebuild_SP_and_Function.sql", Version.V40));
+                Version.VersionTree.Add(Version.V40, 15);
 
-                lstScripts.Add(new Script(null, null, "4.0.1"));
-                Version.VersionTree.Add("4.0.1", 16);
+                lstScripts.Add(new Script(null, null, Version.V401));
+                Version.VersionTree.Add(Version.V401, 16);
 
                 // The version text must match the stored string exactly; "4.02" and "4.0.2" are
                 // different keys.
-                lstScripts.Add(new Script(null, null, "4.02"));
-                Version.VersionTree.Add("4.02", 17);
+                lstScripts.Add(new Script(null, null, Version.V402));
+                Version.VersionTree.Add(Version.V402, 17);
 
-                lstScripts.Add(new Script("V4_03.UpgradeScript_for_Table.sql", "V4_03.Rebuild_SP_and_Function.sql", "4.03"));
-                Version.VersionTree.Add("4.03", 18);
+                lstScripts.Add(new Script("V4_03.UpgradeScript_for_Table.sql", "V4_03.Rebuild_SP_and_Function.sql", Version.V403));
+                Version.VersionTree.Add(Version.V403, 18);
 
-                lstScripts.Add(new Script(null, "V4_04.Rebuild_SP_and_Function.sql", "4.04"));
-                Version.VersionTree.Add("4.04", 19);
+                lstScripts.Add(new Script(null, "V4_04.Rebuild_SP_and_Function.sql", Version.V404));
+                Version.VersionTree.Add(Version.V404, 19);
 
-                lstScripts.Add(new Script(null, "V4_05.Rebuild_SP_and_Function.sql", "4.05"));
-                Version.VersionTree.Add("4.05", 20);
+                lstScripts.Add(new Script(null, "V4_05.Rebuild_SP_and_Function.sql", Version.V405));
+                Version.VersionTree.Add(Version.V405, 20);
 
-                lstScripts.Add(new Script(null, "V4_06.Rebuild_SP_and_Function.sql", "4.06"));
-                Version.VersionTree.Add("4.06", 21);
+                lstScripts.Add(new Script(null, "V4_06.Rebuild_SP_and_Function.sql", Version.V406));
+                Version.VersionTree.Add(Version.V406, 21);
 
                 return lstScripts.ToArray();
         }
