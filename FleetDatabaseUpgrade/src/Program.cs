@@ -49,39 +49,39 @@ namespace FleetDatabaseUpgrade
                 Monitor.Write("Current Version:" + stringDBVersion);
 
                 // The index is the position in the scripts array, for example "3.5" gives 13.
-                int startAppVersion = Convert.ToInt32(Version.GetVersionOrderIndex(stringDBVersion));
-                int endAppVersion = Convert.ToInt32(Version.GetVersionOrderIndex(stringAppVersion));
+                int sourceIndex = Convert.ToInt32(Version.GetVersionOrderIndex(stringDBVersion));
+                int targetIndex = Convert.ToInt32(Version.GetVersionOrderIndex(stringAppVersion));
 
 
                 bool isOverlayRun = false;
 
-                Monitor.Write("sourceIndex: " + startAppVersion.ToString() + ", targetIndex: " + endAppVersion.ToString());
+                Monitor.Write("sourceIndex: " + sourceIndex.ToString() + ", targetIndex: " + targetIndex.ToString());
                 // An unknown or newer database version falls back to only the target's procedure
                 // rebuild.
-                if (startAppVersion == -1 || startAppVersion > endAppVersion)
+                if (sourceIndex == -1 || sourceIndex > targetIndex)
                 {
                     isOverlayRun = true;
                     // This value is not read again on the overlay path.
-                    startAppVersion = endAppVersion - 1;
+                    sourceIndex = targetIndex - 1;
                 }
  
                 Monitor.Write("Preparing to upgrade...");
                 DBUpgrade upgradeHandler = null;
                 if (!isOverlayRun)
                 {
-                    if (startAppVersion == endAppVersion)
+                    if (sourceIndex == targetIndex)
                     {
                         Monitor.Write("sourceIndex == targetIndex");
                         // When already at the target, stepping back one reruns only the target
                         // step.
-                        startAppVersion--;
+                        sourceIndex--;
                     }
 
-                    Monitor.Write("sourceIndex: " + startAppVersion.ToString() + ", targetIndex: " + endAppVersion.ToString());
+                    Monitor.Write("sourceIndex: " + sourceIndex.ToString() + ", targetIndex: " + targetIndex.ToString());
 
                     // Each handler wraps the one before, so UpdateTables runs table changes oldest
                     // first, for example from 3.4.1 to 4.06 steps 13 to 21.
-                    for (int i = startAppVersion + 1; i <= endAppVersion; i++)
+                    for (int i = sourceIndex + 1; i <= targetIndex; i++)
                     {
                         upgradeHandler = new DBUpgrade(upgradeHandler, scripts[i]);
                         upgradeHandler.OnCompleted += new EventHandler(Upgrade_OnCompleted);
@@ -94,7 +94,7 @@ namespace FleetDatabaseUpgrade
                 {
                     // Overlay runs no table changes, only the target's procedures and version
                     // stamp.
-                    upgradeHandler = new DBUpgrade(null, scripts[endAppVersion]);
+                    upgradeHandler = new DBUpgrade(null, scripts[targetIndex]);
                 }
 
                 Monitor.Write("Rebuild Storage Procedure and Functions...");
