@@ -30,8 +30,7 @@ namespace DatabaseGuiTool
                 catch { 
                     // Any failure to open is replaced by this message, so the original connection
                     // error is lost.
-                    Exception ex = new Exception("Can not connect the database. Please make sure the database is in the computer " + _server); 
-                    throw ex; 
+                    throw new Exception("Can not connect the database. Please make sure the database is in the computer " + _server); 
                 }  
 
                 SqlCommand myCommand = myConnection.CreateCommand();
